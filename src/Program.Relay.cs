@@ -22,7 +22,7 @@ partial class Program
                 using var secure=new SslStream(upstream.GetStream());
                 // TargetHost is the name the server certificate must match, and revocation is
                 // checked online during the handshake.
-                using(var connect=CancellationTokenSource.CreateLinkedTokenSource(timeout.Token)){connect.CancelAfter(TimeSpan.FromSeconds(12));await secure.AuthenticateAsClientAsync(new SslClientAuthenticationOptions{TargetHost="proxy.zenvolia.example",CertificateRevocationCheckMode=System.Security.Cryptography.X509Certificates.X509RevocationMode.Online},connect.Token);}
+                using(var handshake=CancellationTokenSource.CreateLinkedTokenSource(timeout.Token)){handshake.CancelAfter(TimeSpan.FromSeconds(12));await secure.AuthenticateAsClientAsync(new SslClientAuthenticationOptions{TargetHost="proxy.zenvolia.example",CertificateRevocationCheckMode=System.Security.Cryptography.X509Certificates.X509RevocationMode.Online},handshake.Token);}
                 using var local=client.GetStream();
                 var send=local.CopyToAsync(secure,timeout.Token);
                 var receive=secure.CopyToAsync(local,timeout.Token);

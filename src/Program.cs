@@ -17,10 +17,10 @@ partial class Program
         var listener=new TcpListener(System.Net.IPAddress.Loopback,8877);using var stop=new CancellationTokenSource();Console.CancelKeyPress+=(_,e)=>{e.Cancel=true;stop.Cancel();listener.Stop();};
         try{listener.Start(64);}catch(SocketException){Console.Error.WriteLine("Port 8877 is already in use. Close the other client and retry.");Environment.ExitCode=1;return;}
         using var slots=new SemaphoreSlim(64);
-        try{while(!stop.IsCancellationRequested){TcpClient c;try{c=await listener.AcceptTcpClientAsync(stop.Token);}catch(OperationCanceledException){break;}catch(SocketException)when(stop.IsCancellationRequested){break;}
+        try{while(!stop.IsCancellationRequested){TcpClient client;try{client=await listener.AcceptTcpClientAsync(stop.Token);}catch(OperationCanceledException){break;}catch(SocketException)when(stop.IsCancellationRequested){break;}
             // Wait(0) never blocks: with all 64 slots taken, the new client is closed at once
             // rather than queued.
-            if(!slots.Wait(0)){c.Dispose();continue;}_=Relay(c,slots,stop.Token);}}
+            if(!slots.Wait(0)){client.Dispose();continue;}_=Relay(client,slots,stop.Token);}}
         finally{listener.Stop();}
     }
 }
